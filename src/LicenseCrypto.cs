@@ -98,13 +98,13 @@ namespace VeldaNix.Licenses
             );
         }
 
-        internal static ECPublicKeyParameters ExtractPublicKey(ECPrivateKeyParameters publicKey)
+        internal static ECPublicKeyParameters ExtractPublicKey(ECPrivateKeyParameters privateKey)
         {
             X9ECParameters curve = SecNamedCurves.GetByName(EccCurve);
 
             ECDomainParameters parameters = new ECDomainParameters(curve.Curve, curve.G, curve.N, curve.H, curve.GetSeed());
 
-            Org.BouncyCastle.Math.EC.ECPoint q = curve.G.Multiply(publicKey.D);
+            Org.BouncyCastle.Math.EC.ECPoint q = curve.G.Multiply(privateKey.D);
 
             return new ECPublicKeyParameters(EccAlgorithm, q, parameters);
         }
