@@ -20,7 +20,7 @@ namespace VeldaNix.Licenses
         private const string EccAlgorithm = "ECDSA";
         private const string EccSignatureAlgorithm = "SHA256withECDSA";
 
-        private static RNGCryptoServiceProvider provider = new RNGCryptoServiceProvider();
+        private static RNGCryptoServiceProvider random = new RNGCryptoServiceProvider();
 
         internal static byte[] CreateIV(byte[] salt)
         {
@@ -147,7 +147,7 @@ namespace VeldaNix.Licenses
         {
             byte[] data = new byte[length];
 
-            provider.GetBytes(data);
+            random.GetBytes(data);
 
             return data;
         }
